@@ -19,6 +19,7 @@ using LanraTec.Models.Prompts;
 using LanraTec.Models.Reports;
 using LanraTec.Models.Templates;
 using LanraTec.Models.Utilities;
+using LanraTec.Models.Web;
 
 namespace LanraTec.Common.Clients
 {

@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using LanraTec.Models.Api;
 using LanraTec.Models.Azure;
+using LanraTec.Models.Core;
 
 namespace LanraTec.Common.Extensions
 {

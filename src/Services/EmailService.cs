@@ -7,6 +7,7 @@ using LanraTec.Common.Settings;
 using LanraTec.Common.Status;
 using LanraTec.Models.Api;
 using LanraTec.Models.Azure;
+using LanraTec.Models.Utilities;
 
 namespace LanraTec.Common.Services
 {

@@ -4,7 +4,6 @@ using Newtonsoft.Json.Serialization;
 using LanraTec.Common.Encryption;
 using LanraTec.Common.Status;
 using LanraTec.Models.Patients;
-using LanraTec.Models.Practitioners;
 using LanraTec.Models.Reports;
 
 using System;

@@ -8,9 +8,9 @@ using System.Web;
 using System.Web.Security;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Newtonsoft.Json;
-using LanraTec.Common.Helpers;
 using LanraTec.Models.Api;
 using LanraTec.Models.Azure;
+using LanraTec.Models.Core;
 
 namespace LanraTec.Common.Services
 {

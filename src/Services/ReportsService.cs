@@ -4,7 +4,6 @@ using LanraTec.Common.Encryption;
 using LanraTec.Common.Status;
 using LanraTec.Models.Data;
 using LanraTec.Models.Patients;
-using LanraTec.Models.Practitioners;
 using LanraTec.Models.Reports;
 
 using HtmlAgilityPack;

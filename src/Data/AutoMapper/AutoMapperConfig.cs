@@ -1,0 +1,26 @@
+using AutoMapper;
+
+namespace LanraTec.Data.AutoMapper
+{
+    /// <summary>
+    /// Sets up the static mapper that the practice software contexts map their rows through. The
+    /// rows are read as column-name dictionaries whose names are the model member names.
+    /// </summary>
+    public static class AutoMapperConfig
+    {
+        private static readonly object _lock = new object();
+        private static bool _registered;
+
+        public static void Register()
+        {
+            lock (_lock)
+            {
+                if (_registered)
+                    return;
+
+                Mapper.Initialize(configuration => configuration.AllowNullCollections = true);
+                _registered = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace LanraTec.Models.Actions
+{
+    public class ActionReportModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanraTec.Models.Api
+{
+    public class PracticeDetailModel
+    {
+        public string PracticeName { get; set; }
+
+        public string PracticeToken { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Audit
+{
+    public class AuditTemplateModel
+    {
+        public int TemplateId { get; set; }
+    }
+}

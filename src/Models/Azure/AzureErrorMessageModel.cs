@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Azure
+{
+    public class AzureErrorMessageModel
+    {
+        public string Value { get; set; }
+    }
+}

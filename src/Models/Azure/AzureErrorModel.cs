@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace LanraTec.Models.Azure
+{
+    public class AzureErrorModel
+    {
+        [JsonProperty("odata.error")]
+        public AzureODataErrorModel OdataError { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Azure
+{
+    public class AzureODataErrorModel
+    {
+        public AzureErrorMessageModel Message { get; set; }
+    }
+}

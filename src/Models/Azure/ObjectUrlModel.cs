@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Azure
+{
+    public class ObjectUrlModel
+    {
+        public string Url { get; set; }
+    }
+}

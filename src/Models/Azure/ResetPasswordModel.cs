@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Azure
+{
+    public class ResetPasswordModel
+    {
+        public PasswordProfileModel PasswordProfile { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace LanraTec.Models.Azure
+{
+    public class ResultsModel<TModel>
+    {
+        public List<TModel> Value { get; set; }
+    }
+}

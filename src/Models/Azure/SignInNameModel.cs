@@ -1,0 +1,9 @@
+namespace LanraTec.Models.Azure
+{
+    public class SignInNameModel
+    {
+        public string Type { get; set; }
+
+        public string Value { get; set; }
+    }
+}

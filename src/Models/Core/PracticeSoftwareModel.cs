@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Core
+{
+    public class PracticeSoftwareModel
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Data
+{
+    public class ConsultationModel
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanraTec.Models.Data
+{
+    public class DrugModel
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanraTec.Models.Patients
+{
+    public class PatientStatusModel
+    {
+        public string EncryptedId { get; set; }
+
+        public string Status { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace LanraTec.Models.Prompts
+{
+    public class PromptsModel
+    {
+        public List<PromptOptOutDetailModel> Prompts { get; set; }
+    }
+}
