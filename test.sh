@@ -1,14 +1,23 @@
 #!/usr/bin/env bash
-# Builds the library and runs every test on a clean checkout: installs what is missing, starts
-# PostgreSQL and the stand-ins in stubs/, then runs dotnet test.
+# Builds the library and runs every test on a clean checkout: installs what is missing, makes the
+# stand-ins' certificate, starts PostgreSQL and the stand-ins in stubs/, then runs dotnet test with
+# every outside request sent to the stand-ins' tunnel.
 set -euo pipefail
 cd "$(dirname "$0")"
 packages=()
 command -v mono >/dev/null || packages+=(mono-complete)
-[ -e /usr/lib/mono/4.5/cert-sync.exe ] || command -v cert-sync >/dev/null || packages+=(ca-certificates-mono)
+command -v cert-sync >/dev/null || packages+=(ca-certificates-mono)
+command -v curl >/dev/null || packages+=(curl)
 if [ ${#packages[@]} -gt 0 ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${packages[@]}"
 fi
+stubs/make-certs
 stubs/start-database
-dotnet test tests/LanraTec.Common.Tests
+# Everything is restored and built before the proxy variables are set, since they send every
+# outside request to the stand-ins.
+dotnet build --nologo -v q tests/LanraTec.Common.Tests
+stubs/start-standins
+export http_proxy=http://localhost:5080 https_proxy=http://localhost:5080 no_proxy=localhost
+export HTTP_PROXY=$http_proxy HTTPS_PROXY=$https_proxy NO_PROXY=$no_proxy
+dotnet test --no-build tests/LanraTec.Common.Tests

@@ -29,7 +29,7 @@ namespace LanraTec.Common.Tests
                 Assert.Equal(new[] { 1, 2 }, desktop.GetPrescriptions(1, 0, 2).Select(p => p.Id));
                 Assert.Equal(new[] { 4 }, desktop.GetPrescriptions(1, 2).Select(p => p.Id));
                 Assert.Equal(new[] { 2, 4 }, desktop.GetRepeatPrescriptions(1, 0, 0, 5).Select(p => p.Id));
-                Assert.Equal(new[] { 4 }, desktop.GetRepeatPrescriptions(1, 0, 60000, 5).Select(p => p.Id));
+                Assert.Equal(new[] { 4 }, desktop.GetRepeatPrescriptions(1, 0, 86400000, 5).Select(p => p.Id));
                 Assert.Equal(5003, desktop.GetLastPrescription(1).DrugNumber);
 
                 var patient = Assert.Single(desktop.GetPatients("jones"));

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
+using LanraTec.Common.Encryption;
 using LanraTec.Common.Enumerations;
 using LanraTec.Common.Services;
 using LanraTec.Models.Enumerations;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: AssemblyTrademark("LanraTec")]
@@ -19,6 +22,8 @@ namespace LanraTec.Common.Tests
     {
         public const string Connection = "Host=localhost;Username=practice;Password=practice;Database=practice";
 
+        public static readonly string PracticeToken = new EncryptHelper().EncryptInteger(1);
+
         public static string RootPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LanraTec.Common.Tests");
 
         public static ApplicationServices CleanStart(Applications application)
@@ -33,7 +38,7 @@ namespace LanraTec.Common.Tests
         /// A Desktop start whose saved settings name the package, the stand-in database and, with
         /// the local environment, the stand-in web service.
         /// </summary>
-        public static ApplicationServices Desktop(string package = "Best Practice", bool useApiService = false)
+        public static ApplicationServices Desktop(string package = "Best Practice", bool useApiService = false, string token = null)
         {
             var services = CleanStart(Applications.Desktop);
             var settings = services.DesktopSettings;
@@ -41,8 +46,18 @@ namespace LanraTec.Common.Tests
             settings.Environment = CodeEnvironment.Localhost;
             settings.PracticePackage = package;
             settings.UseApiService = useApiService;
+            settings.PracticeToken = token ?? PracticeToken;
             services.SaveSettings(settings);
             return services;
+        }
+
+        /// <summary>
+        /// What the stand-in web service kept of the posts and puts it was sent, oldest first.
+        /// </summary>
+        public static JArray Posts()
+        {
+            using (var client = new HttpClient())
+                return JArray.Parse(client.GetStringAsync("https://localhost:5001/standin/posts").Result);
         }
     }
 }
