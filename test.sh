@@ -17,6 +17,7 @@ stubs/start-database
 # Everything is restored and built before the proxy variables are set, since they send every
 # outside request to the stand-ins.
 dotnet build --nologo -v q tests/LanraTec.Common.Tests
+dotnet build --nologo -v q examples/LanraTec.Example
 stubs/start-standins
 export http_proxy=http://localhost:5080 https_proxy=http://localhost:5080 no_proxy=localhost
 export HTTP_PROXY=$http_proxy HTTPS_PROXY=$https_proxy NO_PROXY=$no_proxy
