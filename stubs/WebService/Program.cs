@@ -2,6 +2,7 @@
 // InternalApiClient call, answered from an in-memory store seeded from store.json and from the
 // stand-in practice database (stubs/practice.sql). Also opens the CONNECT tunnel on localhost:5080.
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using LanraTec.Common.Encryption;
@@ -63,6 +64,17 @@ List<MedicationModel> WithDrugs(HttpContext context, IPracticeSoftwareContext da
 }
 
 app.MapGet("/standin/posts", () => Api.Json(store.Posts.ToArray()));
+app.MapGet("/standin/telemetry", () => Api.Json(store.Telemetry.ToArray()));
+
+// Telemetry ingestion, as Application Insights' v2/track: JSON lines, gzip or plain.
+app.MapPost("/v2/track", async (HttpContext context) =>
+{
+    var body = context.Request.Headers.ContentEncoding == "gzip" ? new GZipStream(context.Request.Body, CompressionMode.Decompress) : context.Request.Body;
+    using var reader = new StreamReader(body);
+    var items = (await reader.ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JToken.Parse).ToList();
+    items.ForEach(store.Telemetry.Enqueue);
+    return Results.Json(new { itemsReceived = items.Count, itemsAccepted = items.Count, errors = Array.Empty<object>() });
+});
 
 foreach (var path in new[] { "actions/alert", "actions/alert/url", "actions/contact", "actions/prompt", "actions/prompt/comment", "actions/prompt/url", "actions/report", "audit/desktop", "audit/template", "feedback", "emails" })
     app.MapPost("/" + path, async (HttpContext context) => store.Keep(PracticeOf(context).Id, path, await Api.Body<JToken>(context)));

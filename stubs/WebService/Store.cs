@@ -61,6 +61,8 @@ namespace StandIn
 
         public List<Practice> Practices { get; set; }
 
+        public ConcurrentQueue<JToken> Telemetry { get; } = new ConcurrentQueue<JToken>();
+
         public List<Prompt> Prompts { get; set; }
 
         public List<ReportModel> Reports { get; set; }
