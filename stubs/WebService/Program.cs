@@ -32,6 +32,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(5001, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
 Tunnel.Start(5080, 5001);
+StandIn.Directory.Map(app, store.Directory);
 
 // The product's routes need the token of a known practice; the other hosts' routes and the
 // stand-in's own routes have their own checks.
@@ -64,6 +65,14 @@ List<MedicationModel> WithDrugs(HttpContext context, IPracticeSoftwareContext da
 }
 
 app.MapGet("/standin/posts", () => Api.Json(store.Posts.ToArray()));
+
+// The update servers: the version list from the store, and at each listed Url an installer, which
+// no one but the maker can sign, so it is an unsigned file.
+app.MapGet("/installers/applications.json", () => Api.Json(store.Applications)).RequireHost("updates.example", "updates-dev.example");
+app.MapGet("/installers/{file}", (HttpContext context, string file) =>
+    store.Applications.Any(a => a.Url == "installers/" + file)
+        ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes($"Unsigned installer {file} from {context.Request.Host}"), "application/octet-stream")
+        : Results.NotFound()).RequireHost("updates.example", "updates-dev.example");
 app.MapGet("/standin/telemetry", () => Api.Json(store.Telemetry.ToArray()));
 
 // Telemetry ingestion, as Application Insights' v2/track: JSON lines, gzip or plain.

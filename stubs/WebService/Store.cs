@@ -5,6 +5,7 @@ using LanraTec.Models.Core;
 using LanraTec.Models.Patients;
 using LanraTec.Models.Reports;
 using LanraTec.Models.Templates;
+using LanraTec.Models.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
@@ -54,6 +55,10 @@ namespace StandIn
         private readonly ConcurrentDictionary<string, bool> _optOuts = new ConcurrentDictionary<string, bool>();
 
         public List<Alert> Alerts { get; set; }
+
+        public List<ApplicationModel> Applications { get; set; }
+
+        public List<JObject> Directory { get; set; }
 
         public string Connection { get; set; }
 
