@@ -68,8 +68,9 @@ namespace LanraTec.Common.Services
                     ApplicationSettings = DesktopSettings;
                     break;
                 case Applications.Extractor:
-                // Setup shares the Extractor settings file.
+                // Setup and the Updater share the Extractor settings file.
                 case Applications.Setup:
+                case Applications.Updater:
                     ExtractorSettings = Files.LoadExtractorSettings();
                     ApplicationSettings = ExtractorSettings;
                     break;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using LanraTec.Data.PracticeSoftware;
 using Xunit;
 
@@ -15,7 +16,7 @@ namespace LanraTec.Common.Tests
         [Theory]
         [InlineData("Best Practice")]
         [InlineData("medical director")]
-        public void ClinicalReadsComeFromThePracticeDatabase(string package)
+        public async Task ClinicalReadsComeFromThePracticeDatabase(string package)
         {
             using (var services = TestEnvironment.Desktop(package))
             {
@@ -44,7 +45,7 @@ namespace LanraTec.Common.Tests
                 Assert.Equal("Alice Nguyen", desktop.GetPractitioner(1).Name);
                 Assert.Equal(2, desktop.GetPractitionerId("rsmith"));
                 Assert.Equal(0, desktop.GetPractitionerId("nobody"));
-                Assert.Equal("4.1.0.22", desktop.GetVersionAsync(CancellationToken.None).Result);
+                Assert.Equal("4.1.0.22", await desktop.GetVersionAsync(CancellationToken.None));
             }
         }
 

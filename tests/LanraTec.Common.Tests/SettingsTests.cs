@@ -14,6 +14,7 @@ namespace LanraTec.Common.Tests
         [Theory]
         [InlineData(Applications.Desktop, "desktop.json")]
         [InlineData(Applications.Extractor, "extractor.json")]
+        [InlineData(Applications.Updater, "extractor.json")]
         [InlineData(Applications.ACGProcessTool, "acgprocesssettings.json")]
         public void FirstStartCreatesTheSettingsFilesWithDefaults(Applications application, string file)
         {

@@ -18,6 +18,7 @@ namespace LanraTec.Common.Tests
         [InlineData(Applications.Desktop, true)]
         [InlineData(Applications.Extractor, false)]
         [InlineData(Applications.Setup, false)]
+        [InlineData(Applications.Updater, true)]
         public void ANewerListedVersionIsAnUpdate(Applications application, bool newer)
         {
             using (var services = TestEnvironment.CleanStart(application))

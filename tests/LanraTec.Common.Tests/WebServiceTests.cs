@@ -217,14 +217,14 @@ namespace LanraTec.Common.Tests
         [Theory]
         [InlineData(1, "Best Practice", "2")]
         [InlineData(2, "Medical Director", "I")]
-        public void ReportIsReidentifiedAndInactivePatientsDropped(int practiceId, string package, string status)
+        public async System.Threading.Tasks.Task ReportIsReidentifiedAndInactivePatientsDropped(int practiceId, string package, string status)
         {
             using (var services = TestEnvironment.Desktop(package, token: Encrypt.EncryptInteger(practiceId)))
             {
                 services.PractitionerSettings.UpdatePractitioner(1, "Alice Nguyen");
                 var before = TestEnvironment.Posts().Count;
 
-                var report = services.Reports.Value.GetReportAsync(8, CancellationToken.None).Result;
+                var report = await services.Reports.Value.GetReportAsync(8, CancellationToken.None);
 
                 Assert.Equal(3, report.Content.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
                 Assert.Contains("<span>John Citizen</span></td><td><span>0400 000 001</span></td><td><span>Alice Nguyen</span>", report.Content);
