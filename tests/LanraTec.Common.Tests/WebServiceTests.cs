@@ -165,13 +165,14 @@ namespace LanraTec.Common.Tests
             {
                 var desktop = services.Desktop.Value;
                 var id = Encrypt.EncryptInteger(patientId);
-                var details = Assert.Single(desktop.GetPatientOptOuts(new List<string> { id }));
-                Assert.Equal((id, false, false, false), (details.EncryptedId, details.LinkMyData, details.OptOut, details.SecondaryUsage));
-
                 desktop.SetPatientLinkMyData(new PatientOptOutModel { EncryptedId = id, Value = true });
                 desktop.SetPatientOptOut(new PatientOptOutModel { EncryptedId = id, Value = true });
-                desktop.SetPatientSecondaryUsage(new PatientOptOutModel { EncryptedId = id, Value = true });
+                desktop.SetPatientSecondaryUsage(new PatientOptOutModel { EncryptedId = id, Value = false });
+                var details = Assert.Single(desktop.GetPatientOptOuts(new List<string> { id }));
+                Assert.Equal((id, true, true, false), (details.EncryptedId, details.LinkMyData, details.OptOut, details.SecondaryUsage));
+
                 desktop.SetPatientOptOut(new PatientOptOutModel { EncryptedId = id, Value = false });
+                desktop.SetPatientSecondaryUsage(new PatientOptOutModel { EncryptedId = id, Value = true });
                 details = Assert.Single(desktop.GetPatientOptOuts(new List<string> { id }));
                 Assert.Equal((true, false, true), (details.LinkMyData, details.OptOut, details.SecondaryUsage));
 
