@@ -18,7 +18,8 @@ namespace LanraTec.Data.AutoMapper
                 if (_registered)
                     return;
 
-                Mapper.Initialize(configuration => configuration.AllowNullCollections = true);
+                // The rows map onto the models by member name, so no type map is needed.
+                Mapper.Initialize(configuration => { });
                 _registered = true;
             }
         }
