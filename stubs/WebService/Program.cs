@@ -54,6 +54,12 @@ app.Use(async (context, next) =>
 
 Practice PracticeOf(HttpContext context) => (Practice)context.Items["practice"];
 IPracticeSoftwareContext Database(HttpContext context) => PracticeSoftwareContext.Create(PracticeOf(context).Software.Name, store.Connection);
+
+IResult FromDatabase(HttpContext context, Func<IPracticeSoftwareContext, object> read)
+{
+    using var database = Database(context);
+    return Api.Json(read(database));
+}
 int PatientId(string encryptedId) => encrypt.DecryptInteger(encryptedId);
 
 // Like the product's service, it fills the drug details of prescriptions for Medical Director.
@@ -209,65 +215,33 @@ app.MapGet("/reports/{reportId:int}/{practitionerId:int}/{phnUser}", (HttpContex
 
 // The internal service's clinical reads, from the same practice database as the data layer.
 app.MapGet("/consultations/{practitionerId:int}/{lastId:int}/{count:int}", (HttpContext context, int practitionerId, int lastId, int count) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetConsultations(lastId, practitionerId, count));
-});
+    FromDatabase(context, database => database.GetConsultations(lastId, practitionerId, count)));
 app.MapGet("/consultation/last/{practitionerId:int}", (HttpContext context, int practitionerId) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetLastConsultation(practitionerId));
-});
+    FromDatabase(context, database => database.GetLastConsultation(practitionerId)));
 app.MapGet("/prescriptions/{practitionerId:int}/{lastId:int}/{count:int}", (HttpContext context, int practitionerId, int lastId, int count) =>
-{
-    using var database = Database(context);
-    return Api.Json(WithDrugs(context, database, database.GetPrescriptions(lastId, practitionerId, count)));
-});
+    FromDatabase(context, database => WithDrugs(context, database, database.GetPrescriptions(lastId, practitionerId, count))));
 app.MapGet("/prescriptions/repeats/{practitionerId:int}/{lastId:int}/{pollingPeriod:int}/{count:int}", (HttpContext context, int practitionerId, int lastId, int pollingPeriod, int count) =>
-{
-    using var database = Database(context);
-    return Api.Json(WithDrugs(context, database, database.GetRepeatPrescriptions(lastId, practitionerId, pollingPeriod, count)));
-});
+    FromDatabase(context, database => WithDrugs(context, database, database.GetRepeatPrescriptions(lastId, practitionerId, pollingPeriod, count))));
 app.MapGet("/prescriptions/last/{practitionerId:int}", (HttpContext context, int practitionerId) =>
-{
-    using var database = Database(context);
-    var last = database.GetLastPrescription(practitionerId);
-    if (last != null)
-        WithDrugs(context, database, new List<MedicationModel> { last });
-    return Api.Json(last);
-});
+    FromDatabase(context, database => database.GetLastPrescription(practitionerId) is MedicationModel last ? WithDrugs(context, database, new List<MedicationModel> { last }).Single() : null));
 app.MapGet("/patients/{search?}", (HttpContext context, string search) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetPatients(WebUtility.UrlDecode(search ?? string.Empty)));
-});
+    FromDatabase(context, database => database.GetPatients(WebUtility.UrlDecode(search ?? string.Empty))));
 app.MapPost("/patients", async (HttpContext context) =>
 {
     var ids = await Api.Body<List<int>>(context);
-    using var database = Database(context);
-    return Api.Json(database.GetPatients(ids));
+    return FromDatabase(context, database => database.GetPatients(ids));
 });
 app.MapGet("/practitioners", (HttpContext context) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetPractitioners());
-});
+    FromDatabase(context, database => database.GetPractitioners()));
 app.MapPost("/practitioners", async (HttpContext context) =>
 {
     var ids = await Api.Body<List<int>>(context);
-    using var database = Database(context);
-    return Api.Json(database.GetPractitioners(ids));
+    return FromDatabase(context, database => database.GetPractitioners(ids));
 });
 app.MapGet("/practitioners/{id:int}", (HttpContext context, int id) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetPractitioner(id));
-});
+    FromDatabase(context, database => database.GetPractitioner(id)));
 app.MapGet("/practitioners/search/{name}", (HttpContext context, string name) =>
-{
-    using var database = Database(context);
-    return Api.Json(database.GetPractitionerID(WebUtility.UrlDecode(name)));
-});
+    FromDatabase(context, database => database.GetPractitionerID(WebUtility.UrlDecode(name))));
 app.MapGet("/practice/ping", async (HttpContext context, CancellationToken cancellationToken) =>
 {
     using var database = Database(context);
