@@ -64,7 +64,9 @@ INSERT INTO patients VALUES
     (101, 1, 'John', 'Paul', 'Citizen', '1970-03-14', 'male', '1 Main St', 'Unit 2', 'Springfield', 'NSW', '2000', '02 9000 0001', '0400 000 001', true, 0, 'A'),
     (102, 1, 'Mary', NULL, 'Jones', '1985-11-02', 'female', '5 High St', NULL, 'Riverton', 'VIC', '3000', '03 9000 0002', '0400 000 002', true, 0, 'A'),
     (103, 2, 'Peter', NULL, 'Brown', '1950-07-30', 'male', '9 Low Rd', NULL, 'Hillside', 'QLD', '4000', '07 3000 0003', '0400 000 003', false, 2, 'I'),
-    (104, 2, 'Susan', 'Kay', 'White', '1992-01-20', 'female', '3 Bay Pde', NULL, 'Seaview', 'WA', '6000', '08 9000 0004', '0400 000 004', true, 0, 'A');
+    (104, 2, 'Susan', 'Kay', 'White', '1992-01-20', 'female', '3 Bay Pde', NULL, 'Seaview', 'WA', '6000', '08 9000 0004', '0400 000 004', true, 0, 'A'),
+    (105, 2, 'Grace', NULL, 'Lee', '1948-05-09', 'female', '7 Hill St', NULL, 'Hillside', 'QLD', '4000', '07 3000 0005', '0400 000 005', false, 3, 'D'),
+    (106, 1, 'Tom', NULL, 'Quill', '2001-09-17', 'male', '2 Creek Rd', NULL, 'Riverton', 'VIC', '3000', '03 9000 0006', '0400 000 006', true, 0, 'A');
 
 INSERT INTO drugs VALUES
     (5001, 'Amoxicillin 500 mg capsule'),

@@ -290,7 +290,7 @@ namespace LanraTec.Common.Services
                 //remove any nodes that are physically linked to patients that must be removed
                 if (patientsToRemove.Any())
                 {
-                   List<string> xpaths = new List<string>();
+                   List<HtmlNode> rows = new List<HtmlNode>();
 
                     foreach (var patient in patientsToRemove)
                     {
@@ -308,10 +308,10 @@ namespace LanraTec.Common.Services
 
                                 if (parentNode != null)
                                 {
-                                    // XPaths are collected first and the nodes removed afterwards,
-                                    // so removing one row does not disturb the parent lookups for
-                                    // the others.
-                                    xpaths.Add(parentNode.XPath);
+                                    // The rows themselves are collected first and removed
+                                    // afterwards, so removing one row does not disturb the parent
+                                    // lookups for the others.
+                                    rows.Add(parentNode);
                                 }
                             }
 
@@ -321,13 +321,13 @@ namespace LanraTec.Common.Services
                         }
                     }
 
-                    foreach (var item in xpaths)
+                    foreach (var item in rows)
                     {
                         try
                         {
-                            // SelectSingleNode returns null when an earlier removal has already
-                            // taken out an ancestor; the resulting exception is ignored.
-                            html.DocumentNode.SelectSingleNode(item).Remove();
+                            // Each row is removed from its own parent, so the rows removed before
+                            // it do not change which row goes.
+                            item.Remove();
 
                         }
                         catch (Exception)

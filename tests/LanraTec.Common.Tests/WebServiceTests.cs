@@ -121,7 +121,7 @@ namespace LanraTec.Common.Tests
                 Assert.Equal("Riverside Clinic", desktop.GetPractice(2).Name);
                 Assert.Equal((1, "Up to date"), (desktop.GetPracticeStatus().PracticeId, desktop.GetPracticeStatus().Status));
                 var dashboard = desktop.GetDesktopDashboard();
-                Assert.Equal((4, 5, 5), (dashboard.Patients, dashboard.Consultations, dashboard.Prescriptions));
+                Assert.Equal((6, 5, 5), (dashboard.Patients, dashboard.Consultations, dashboard.Prescriptions));
                 Assert.StartsWith("pong ", desktop.GetPing());
 
                 using (var client = new ApiClient(services.Information, services.DesktopSettings))
@@ -215,10 +215,11 @@ namespace LanraTec.Common.Tests
             }
         }
 
+        // Peter Brown (103) and Grace Lee (105) are not enabled; Tom Quill (106) comes after them.
         [Theory]
-        [InlineData(1, "Best Practice", "2")]
-        [InlineData(2, "Medical Director", "I")]
-        public async System.Threading.Tasks.Task ReportIsReidentifiedAndInactivePatientsDropped(int practiceId, string package, string status)
+        [InlineData(1, "Best Practice", "2", "3")]
+        [InlineData(2, "Medical Director", "I", "D")]
+        public async System.Threading.Tasks.Task ReportIsReidentifiedAndInactivePatientsDropped(int practiceId, string package, string status, string secondStatus)
         {
             using (var services = TestEnvironment.Desktop(package, token: Encrypt.EncryptInteger(practiceId)))
             {
@@ -227,15 +228,18 @@ namespace LanraTec.Common.Tests
 
                 var report = await services.Reports.Value.GetReportAsync(8, CancellationToken.None);
 
-                Assert.Equal(3, report.Content.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
+                Assert.Equal(4, report.Content.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
                 Assert.Contains("<span>John Citizen</span></td><td><span>0400 000 001</span></td><td><span>Alice Nguyen</span>", report.Content);
                 Assert.Contains("Mary Jones", report.Content);
+                Assert.Contains("Tom Quill", report.Content);
                 Assert.DoesNotContain("Peter Brown", report.Content);
+                Assert.DoesNotContain("Grace Lee", report.Content);
                 Assert.DoesNotContain("data-ps", report.Content);
 
                 var post = Assert.Single(PostsSince(before));
                 Assert.Equal(("patients/status", 8, practiceId), ((string)post["path"], (int)post["body"]["reportId"], (int)post["practiceId"]));
-                Assert.Equal((Encrypt.EncryptInteger(103), status), ((string)post["body"]["patients"][0]["encryptedId"], (string)post["body"]["patients"][0]["status"]));
+                var statuses = post["body"]["patients"].ToDictionary(patient => (string)patient["encryptedId"], patient => (string)patient["status"]);
+                Assert.Equal(new Dictionary<string, string> { { Encrypt.EncryptInteger(103), status }, { Encrypt.EncryptInteger(105), secondStatus } }, statuses);
             }
         }
 
