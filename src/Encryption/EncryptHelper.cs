@@ -26,9 +26,8 @@ namespace LanraTec.Common.Encryption
 
         public int DecryptInteger(string encryptedValue)
         {
-            var result = -1;
-            int.TryParse(Decrypt(encryptedValue), out result);
-            return result;
+            int result;
+            return int.TryParse(Decrypt(encryptedValue), out result) ? result : -1;
         }
 
         public string DecryptString(string encryptedValue)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace LanraTec.Common.Messages
 {
@@ -12,8 +13,8 @@ namespace LanraTec.Common.Messages
 
         public static string GetPID(int patientID, string patientSurname, string patientFirstName, string patientDOB, string gender, string addressLine1, string addressLine2, string suburb, string state, string postcode, string phone, string patientMiddleName = "")
         {
-            DateTime.TryParse(patientDOB, out var dob);
-            return "PID|1|" + patientID + "|" + patientID + "||" + patientSurname + "^" + patientFirstName + "||" + dob.ToString("yyyyMMdd") + "|" + gender.Substring(0, 1).ToUpper() + "|||" + addressLine1 + "^" + addressLine2 + "^" + suburb + "^" + state + "^" + postcode + "|AU|" + phone;
+            var dob = DateTime.TryParse(patientDOB, out var date) ? date.ToString("yyyyMMdd") : "";
+            return "PID|1|" + patientID + "|" + patientID + "||" + patientSurname + "^" + patientFirstName + "||" + dob + "|" + (string.IsNullOrEmpty(gender) ? "" : gender.Substring(0, 1).ToUpper()) + "|||" + addressLine1 + "^" + addressLine2 + "^" + suburb + "^" + state + "^" + postcode + "|AU|" + phone;
         }
 
         public static string GetPV1(string practioner)
@@ -28,8 +29,9 @@ namespace LanraTec.Common.Messages
 
         public static string GetOBX(string valueType, int sequenceNumber, string messageContent, string LOINC, string observationDescription, double observationValue, string units, string normalRange, string observationStatus)
         {
-            // OBX|<Set ID>|<Value Type>|<Message Content>|<LOINC>|<Observation Description>|<Observation Value>|<Units>|<Normal Range>|<Observation Status>|<Observation Date/Time>
-            return "OBX|" + sequenceNumber + "|" + valueType + "|||" + observationDescription + "|||A||||||" + DateTime.Now.ToString("yyyyMMddHHmm");
+            // OBX|<Set ID>|<Value Type>|<LOINC>||<Observation Value: the number for NM, else the description>|<Units>|<Normal Range>|A|||<Observation Status>|||<Observation Date/Time>
+            var value = valueType == "NM" ? observationValue.ToString(CultureInfo.InvariantCulture) : observationDescription;
+            return "OBX|" + sequenceNumber + "|" + valueType + "|" + LOINC + "||" + value + "|" + units + "|" + normalRange + "|A|||" + observationStatus + "|||" + DateTime.Now.ToString("yyyyMMddHHmm");
         }
 
         public static string GetNTE(string comment, int commentID = 1)

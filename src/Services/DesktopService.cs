@@ -106,11 +106,11 @@ namespace LanraTec.Common.Services
 
             if (_settings.UseApiService)
             {
-                _api.Value.PostAuditTemplate(model);
+                _internalApi.Value.PostAuditTemplate(model);
             }
             else
             {
-                _internalApi.Value.PostAuditTemplate(model);
+                _api.Value.PostAuditTemplate(model);
             }
         }
 
@@ -477,7 +477,7 @@ namespace LanraTec.Common.Services
 
         public List<TemplateModel> GetTemplates()
         {
-            return _settings.UseApiService ? _api.Value.GetTemplates() : _internalApi.Value.GetTemplates();
+            return _settings.UseApiService ? _internalApi.Value.GetTemplates() : _api.Value.GetTemplates();
         }
 
         public List<AlertOptOutDetailModel> GetUserAlertOptOuts(int practitionerId)

@@ -165,10 +165,13 @@ namespace LanraTec.Common.Services
                 var practiceID = decryptHelper.DecryptInteger(_extractorSettings.PracticeToken);
                 _extractorSettings.UpdatePracticeID(practiceID);
             }
-            // An empty import folder falls back to a "Messages" folder under the root.
-            // CreateFolders does not create this folder.
+            // An empty import folder falls back to a "Messages" folder under the root, which is
+            // created here since CreateFolders does not create it.
             if (string.IsNullOrEmpty(_extractorSettings.HL7ImportFolder))
+            {
                 _extractorSettings.HL7ImportFolder = Path.Combine(RootPath, "Messages");
+                CreateFolder(_extractorSettings.HL7ImportFolder);
+            }
 
             return _extractorSettings;
         }
@@ -294,7 +297,8 @@ namespace LanraTec.Common.Services
 			using (var writer = new StringWriter())
 			{
 				// Aggregate throws InvalidOperationException when T has no matching properties.
-				// Values are not quoted, so commas inside strings break the columns.
+				// Values holding the delimiter, a quote or a line break are quoted, with their
+				// quotes doubled, so they stay in their column.
 				string titleRow = properties.Select(n => n.Name).Aggregate((a, b) => a + delimiter + b);
 				writer.WriteLine(titleRow);
 
@@ -302,7 +306,8 @@ namespace LanraTec.Common.Services
 				{
 					IEnumerable<object> values = properties.Select(n => n.GetValue(item, null));
 					// Null values are written as the literal text "null", not as an empty field.
-					IEnumerable<string> texts = values.Select(n => n == null ? "null" : n.ToString());
+					IEnumerable<string> texts = values.Select(n => n == null ? "null" : n.ToString())
+					                                  .Select(n => n.IndexOfAny(new[] { delimiter, '"', '\r', '\n' }) < 0 ? n : "\"" + n.Replace("\"", "\"\"") + "\"");
 					string valueRow = texts.Aggregate((a, b) => a + delimiter + b);
 					writer.WriteLine(valueRow);
 				}

@@ -746,8 +746,9 @@ namespace LanraTec.Common.Services
                 throw new ArgumentOutOfRangeException("group", "Cannot update a group that does not have an existing ObjectId.");
             }
 
-            group = SendGraphRequest<GroupModel>(new HttpMethod("PATCH"), $"groups/{group.ObjectId}", group);
-            return group;
+            // The PATCH answers with no body, so the group is re-read to return the server state.
+            SendGraphRequest<string>(new HttpMethod("PATCH"), $"groups/{group.ObjectId}", group);
+            return GetGroup(group.ObjectId);
         }
 
         /// <summary>
@@ -820,7 +821,7 @@ namespace LanraTec.Common.Services
                                                   .ToList();
 
             // The desired set is the user type group plus the PHN and practice groups. Both lists
-            // must be non-null here, unlike in CreateUser.
+            // must be non-null here, unlike in CreateUser; as there, an empty group id is not added.
             var newGroupIds = new List<Guid> { user.UserTypeGroupId };
             newGroupIds.AddRange(user.PhnGroupIds);
             newGroupIds.AddRange(user.PracticeGroupIds);
@@ -838,7 +839,7 @@ namespace LanraTec.Common.Services
                 RemoveMember(groupid, user.ObjectId);
             }
 
-            foreach (var groupid in newGroupIds.Where(groupid => !existingGroupIds.Contains(groupid)))
+            foreach (var groupid in newGroupIds.Where(groupid => groupid != Guid.Empty && !existingGroupIds.Contains(groupid)))
             {
                 AddMember(groupid, user.ObjectId);
             }

@@ -37,8 +37,15 @@ namespace LanraTec.Common.Services
                 }
             }
             // The timer is re-armed only after the loop finishes, so checks never overlap; an
-            // exception above stops polling for good.
-            _timer.Change(5000, Timeout.Infinite);
+            // exception above stops polling for good. A watch disposed during the check is not
+            // re-armed.
+            try
+            {
+                _timer.Change(5000, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         public void Dispose()

@@ -106,18 +106,19 @@ namespace LanraTec.Common.Services
                         report =  _desktop.Value.GetReport(reportId, _practitionerId, _phnUser, cancellationToken);
                         // Setting tries to the maximum ends the loop even when GetReport returned
                         // null, so a null result is not retried. Only exceptions are retried, up
-                        // to 6 calls in all with no delay between them.
+                        // to 6 calls in all with no delay between them; a cancellation is not
+                        // retried, and the sixth failure is thrown.
                         tries = maxRetries;
                     }
                     catch (Exception ex)
                     {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        if (++tries == maxRetries)
+                            throw;
                         OnStatusChanged(ex);
-                        tries++;
                     }
                 } while (report == null && tries < maxRetries);
 
-                // After 6 failed calls report is still null, and null is returned without an
-                // exception.
                 if (report != null)
                 {
                     OnStatusChanged(string.Format("Processing report {0} for practitioner {1}", reportId, _practitionerId));

@@ -116,7 +116,7 @@ namespace LanraTec.Common.Services
                 if (aggregate.InnerException is MsalUiRequiredException)
                     try
                     {
-                        Authentication = ClientApp.AcquireTokenAsync(Constants.ActiveDirectory.B2C.ApiScopes, user).Result;
+                        Authentication = ClientApp.AcquireTokenAsync(Constants.ActiveDirectory.B2C.ApiScopes, user).GetAwaiter().GetResult();
                         return;
                     }
                     catch (MsalServiceException ex)
@@ -124,7 +124,8 @@ namespace LanraTec.Common.Services
                         // Cancel would reset the main application, e.g. the password entered is incorrect,
                         // the user hits cancel and the password says be asked to reenter it because the 
                         // password policy has changed.
-                        // Needs to be done here as ErrorCode is not exposed via AggregateException.
+                        // Needs to be done here as ErrorCode is not exposed via AggregateException,
+                        // which GetResult does not wrap the failure in.
                         if (ex.ErrorCode == "authentication_canceled")
                             return;
                     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
@@ -451,10 +452,17 @@ namespace LanraTec.Common.Services
 			// it is renamed to ".msi" only after a successful download.
 			var tempFile = new FileInfo( Path.GetTempFileName() );
 			var uri = new Uri( application.Url, UriKind.Relative );
-			// This is a blocking download; if it throws, the exception reaches the caller and the
-			// empty temp file is left behind, because clean-up only runs inside
-			// DownloadFileCompleted.
-			_client.DownloadFile( uri, tempFile.FullName );
+			// This is a blocking download; if it throws, the temp file is deleted and the exception
+			// reaches the caller, since DownloadFileCompleted, which cleans up otherwise, never runs.
+			try
+			{
+				_client.DownloadFile( uri, tempFile.FullName );
+			}
+			catch
+			{
+				tempFile.Delete();
+				throw;
+			}
 			DownloadFileCompleted(tempFile);
 		}
 
@@ -476,11 +484,13 @@ namespace LanraTec.Common.Services
 				// The service is restarted only when it is not already running. If it does not
 				// reach Running within 10 seconds, WaitForStatus throws and the failure is only
 				// reported, not retried.
-				var service = new ServiceController("LanraTec");
-				if (service.Status != ServiceControllerStatus.Running)
+				using (var service = new ServiceController("LanraTec"))
 				{
-					service.Start();
-					service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+					if (service.Status != ServiceControllerStatus.Running)
+					{
+						service.Start();
+						service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+					}
 				}
 			}
 			catch (Exception e)
@@ -561,12 +571,61 @@ namespace LanraTec.Common.Services
 			var signer = X509Certificate.CreateFromSignedFile( file.FullName );
 			var cert = new X509Certificate2( signer.Handle );
 
-			// Both conditions must hold: the certificate must be this exact pinned certificate,
-			// and its chain must validate. A re-signed or expired package is rejected.
-			if ( (cert.Thumbprint != "722F3E3A8ADAC28035566619DEFEF04D28C91B48") || !cert.Verify() )
+			// All conditions must hold: the signature must cover the file's present content, the
+			// certificate must be this exact pinned certificate, and its chain must validate. An
+			// altered, re-signed or expired package is rejected.
+			if ( !IsSignatureValid( file.FullName ) || (cert.Thumbprint != "722F3E3A8ADAC28035566619DEFEF04D28C91B48") || !cert.Verify() )
 			{
 				throw new CryptographicException( "LanraTec update certificate is not valid." );
 			}
+		}
+
+		// Windows checks the file's Authenticode signature against its content
+		// (WINTRUST_ACTION_GENERIC_VERIFY_V2, no UI); CreateFromSignedFile only reads the certificate.
+		static bool IsSignatureValid( string fileName )
+		{
+			var fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf( typeof( WinTrustFileInfo ) ), pcwszFilePath = fileName };
+			var filePointer = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( WinTrustFileInfo ) ) );
+			Marshal.StructureToPtr( fileInfo, filePointer, false );
+			try
+			{
+				var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf( typeof( WinTrustData ) ), dwUIChoice = 2, dwUnionChoice = 1, pFile = filePointer };
+				return WinVerifyTrust( IntPtr.Zero, new Guid( "00AAC56B-CD44-11d0-8CC2-00C04FC295EE" ), data ) == 0;
+			}
+			finally
+			{
+				Marshal.DestroyStructure( filePointer, typeof( WinTrustFileInfo ) );
+				Marshal.FreeHGlobal( filePointer );
+			}
+		}
+
+		[DllImport( "wintrust.dll", ExactSpelling = true, CharSet = CharSet.Unicode )]
+		static extern int WinVerifyTrust( IntPtr hwnd, [MarshalAs( UnmanagedType.LPStruct )] Guid actionId, WinTrustData data );
+
+		[StructLayout( LayoutKind.Sequential, CharSet = CharSet.Unicode )]
+		struct WinTrustFileInfo
+		{
+			public uint cbStruct;
+			[MarshalAs( UnmanagedType.LPWStr )] public string pcwszFilePath;
+			public IntPtr hFile;
+			public IntPtr pgKnownSubject;
+		}
+
+		[StructLayout( LayoutKind.Sequential )]
+		class WinTrustData
+		{
+			public uint cbStruct;
+			public IntPtr pPolicyCallbackData;
+			public IntPtr pSIPClientData;
+			public uint dwUIChoice;
+			public uint fdwRevocationChecks;
+			public uint dwUnionChoice;
+			public IntPtr pFile;
+			public uint dwStateAction;
+			public IntPtr hWVTStateData;
+			public IntPtr pwszURLReference;
+			public uint dwProvFlags;
+			public uint dwUIContext;
 		}
 	}
 }

@@ -1,6 +1,8 @@
 // Stand-in for the MSAL 1.x sign-in library (Microsoft.Identity.Client): only the members that
 // SecurityService calls. There is no sign-in service here: the interactive prompt always ends as
-// cancelled, and an account is signed in only when a test writes it into the token cache file.
+// cancelled, and an account is signed in only when a test writes it into the token cache file. An
+// account line that ends in " expired" stands for an account whose refresh token has expired: it is
+// listed, but a silent sign-in for it needs the prompt.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +109,7 @@ namespace Microsoft.Identity.Client
 
         public string ClientId { get; }
 
-        public IEnumerable<IUser> Users => _cache.Access(identifiers => identifiers.Select(identifier => (IUser)new User(identifier)).ToList());
+        public IEnumerable<IUser> Users => _cache.Access(identifiers => identifiers.Select(identifier => (IUser)new User(identifier.Split(' ')[0])).ToList());
 
         public Task<AuthenticationResult> AcquireTokenAsync(IEnumerable<string> scopes) => AcquireTokenAsync(scopes, null);
 
@@ -132,7 +134,7 @@ namespace Microsoft.Identity.Client
         {
             _cache.Access(identifiers =>
             {
-                if (identifiers.Remove(user.Identifier))
+                if (identifiers.RemoveAll(identifier => identifier.Split(' ')[0] == user.Identifier) > 0)
                     _cache.HasStateChanged = true;
                 return true;
             });

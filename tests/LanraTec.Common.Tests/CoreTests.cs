@@ -41,11 +41,12 @@ namespace LanraTec.Common.Tests
             Assert.Equal("PID|1|101|101||Citizen^John||19700314|M|||1 Main St^Unit 2^Springfield^NSW^2000|AU|02 9000 0001", lines[1]);
             Assert.Equal("PV1|1|U||U|||Dr^Nguyen^Alice|Dr^Nguyen^Alice", lines[2]);
             Assert.StartsWith("OBR||1||GROUP951^Review due|||", lines[3]);
-            Assert.StartsWith("OBX|1|TX|||Review due~~Check.~Review ~~ soon|||A|", lines[4]);
+            Assert.StartsWith("OBX|1|TX|Review due||Review due~~Check.~Review ~~ soon|||A|", lines[4]);
+            Assert.StartsWith("OBX|2|NM|2823-3||4.2|mmol/L|3.5-5.2|A|||F|||", HL7Helper.GetOBX("NM", 2, "", "2823-3", "Potassium", 4.2, "mmol/L", "3.5-5.2", "F"));
+            Assert.Equal("PID|1|7|7||Doe^Jane||||||^^^^|AU|", HL7Helper.GetPID(7, "Doe", "Jane", "", "", "", "", "", "", "", ""));
 
             using (var services = TestEnvironment.CleanStart(Applications.Extractor))
             {
-                Directory.CreateDirectory(services.Files.MessagesPath);
                 services.Files.SaveMessage(message);
                 Assert.Equal(message.ToString(), File.ReadAllText(Path.Combine(services.Files.MessagesPath, message.Filename)));
                 Assert.EndsWith(" John Citizen.hl7", message.Filename);
@@ -91,9 +92,9 @@ namespace LanraTec.Common.Tests
         {
             using (var services = TestEnvironment.CleanStart(Applications.Desktop))
             {
-                var csv = services.Files.ExecuteListToCSV(new List<Row> { new Row { Name = "a", Count = 1, Seen = new DateTime(2020, 1, 2) }, new Row { Name = null, Count = 2 } });
-                var lines = csv.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-                Assert.Equal(new[] { "Name,Count,Seen", $"a,1,{new DateTime(2020, 1, 2)}", "null,2,null" }, lines);
+                var csv = services.Files.ExecuteListToCSV(new List<Row> { new Row { Name = "a", Count = 1, Seen = new DateTime(2020, 1, 2) }, new Row { Name = null, Count = 2 }, new Row { Name = "Smith, \"Jo\"\nLee", Count = 3 } });
+                var lines = new[] { "Name,Count,Seen", $"a,1,{new DateTime(2020, 1, 2)}", "null,2,null", "\"Smith, \"\"Jo\"\"\nLee\",3,null", "" };
+                Assert.Equal(string.Join(Environment.NewLine, lines), csv);
             }
         }
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using LanraTec.Common.Enumerations;
+using LanraTec.Common.Services;
 using LanraTec.Common.Status;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -44,6 +45,15 @@ namespace LanraTec.Common.Tests
                 var saved = JObject.Parse(File.ReadAllText(Path.Combine(services.Files.SettingsPath, $"{Environment.UserName}_practitioner.json")));
                 Assert.Equal((expected, name), ((int)saved["PractitionerId"], (string)saved["PractitionerName"]));
             }
+        }
+
+        [Fact]
+        public void ACheckThatEndsAfterTheWatchIsDisposedStopsQuietly()
+        {
+            var watcher = new RegistryWatcherService();
+            watcher.Initialise("Best Practice");
+            watcher.Dispose();
+            watcher.CheckRegistry(null);
         }
 
         [Fact]

@@ -77,6 +77,10 @@ namespace LanraTec.Common.Tests
 
             Assert.Equal("Practice Manager", updated.JobTitle);
             Assert.Equal(new[] { "901 " + surname, "LanraTec Administrators", "Practice Users" }, _graph.GetGroups(user.ObjectId).Select(g => g.DisplayName));
+
+            user.UserTypeGroupId = Guid.Empty;
+            _graph.UpdateUserGroups(user);
+            Assert.Equal(new[] { "901 " + surname, "LanraTec Administrators" }, _graph.GetGroups(user.ObjectId).Select(g => g.DisplayName));
         }
 
         [Fact]
@@ -99,7 +103,7 @@ namespace LanraTec.Common.Tests
             Assert.Contains(_graph.GetGroups(), g => g.ObjectId == group.ObjectId);
 
             group.Description = "Renamed";
-            _graph.UpdateGroup(group);
+            Assert.Equal("Renamed", _graph.UpdateGroup(group).Description);
             Assert.Equal("Renamed", _graph.GetGroup(group.ObjectId).Description);
 
             Assert.True(_graph.DeleteGroup(group));

@@ -25,6 +25,18 @@ namespace LanraTec.Common.Tests
         }
 
         [Fact]
+        public void AnExpiredAccountWhosePromptIsCancelledStaysSignedOut()
+        {
+            using (var services = TestEnvironment.CleanStart(Applications.Desktop))
+            {
+                var security = services.Security.Value;
+                File.WriteAllText(security.CacheFile, Segment("0f3c9a1e-uid-b2c_1_sign-in-policy") + "." + Segment("tenant-id") + " expired");
+                security.SignIn();
+                Assert.Null(security.Authentication);
+            }
+        }
+
+        [Fact]
         public void ACachedAccountSignsInSilentlyAndSignOutForgetsIt()
         {
             using (var services = TestEnvironment.CleanStart(Applications.Desktop))

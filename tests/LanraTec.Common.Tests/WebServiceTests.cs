@@ -244,6 +244,22 @@ namespace LanraTec.Common.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task AReportFetchThatIsCancelledOrKeepsFailingThrows()
+        {
+            using (var services = TestEnvironment.Desktop())
+            {
+                services.PractitionerSettings.UpdatePractitioner(1, "Alice Nguyen");
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => services.Reports.Value.GetReportAsync(8, new CancellationToken(true)));
+            }
+
+            using (var services = TestEnvironment.Desktop(token: Encrypt.EncryptInteger(99)))
+            {
+                services.PractitionerSettings.UpdatePractitioner(1, "Alice Nguyen");
+                await Assert.ThrowsAsync<HttpRequestException>(() => services.Reports.Value.GetReportAsync(8, CancellationToken.None));
+            }
+        }
+
+        [Fact]
         public void ClientsCheckTheirArgumentsBeforeAnyRequest()
         {
             using (var services = TestEnvironment.Desktop(token: Encrypt.EncryptInteger(99)))
