@@ -289,6 +289,7 @@ namespace LanraTec.Common.Services
 		{
 			var csv = "";
 			char delimiter = ',';
+			char[] quoted = { delimiter, '"', '\r', '\n' };
 			// Only simple value types and strings are exported. Nullable types other than
 			// DateTime? are skipped.
 			IEnumerable<PropertyInfo> properties = typeof(T).GetProperties().Where(n => n.PropertyType == typeof(string) || n.PropertyType == typeof(bool) || n.PropertyType == typeof(char) || n.PropertyType == typeof(byte) || n.PropertyType == typeof(decimal) ||
@@ -307,7 +308,7 @@ namespace LanraTec.Common.Services
 					IEnumerable<object> values = properties.Select(n => n.GetValue(item, null));
 					// Null values are written as the literal text "null", not as an empty field.
 					IEnumerable<string> texts = values.Select(n => n == null ? "null" : n.ToString())
-					                                  .Select(n => n.IndexOfAny(new[] { delimiter, '"', '\r', '\n' }) < 0 ? n : "\"" + n.Replace("\"", "\"\"") + "\"");
+					                                  .Select(n => n.IndexOfAny(quoted) < 0 ? n : "\"" + n.Replace("\"", "\"\"") + "\"");
 					string valueRow = texts.Aggregate((a, b) => a + delimiter + b);
 					writer.WriteLine(valueRow);
 				}
