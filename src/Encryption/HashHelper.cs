@@ -7,10 +7,10 @@ namespace LanraTec.Common.Encryption
     {
         public string GetHash(string value)
         {
-            var sha512 = new SHA256Managed();
+            var sha256 = new SHA256Managed();
             var stringBuilder = new StringBuilder();
 
-            var data = sha512.ComputeHash(Encoding.UTF8.GetBytes(value));
+            var data = sha256.ComputeHash(Encoding.UTF8.GetBytes(value));
 
             foreach (var hashByte in data)
                 stringBuilder.Append(hashByte.ToString("x2"));

@@ -25,9 +25,9 @@ namespace LanraTec.Common.Encryption
             return Convert.ToBase64String(outputBytes);
         }
 
-        public string GZipDecompress(string encryptedValue)
+        public string GZipDecompress(string compressedValue)
         {
-            var gzipBytes = Convert.FromBase64String(encryptedValue);
+            var gzipBytes = Convert.FromBase64String(compressedValue);
             using (var memoryStream = new MemoryStream())
             {
                 var dataLength = BitConverter.ToInt32(gzipBytes, 0);
@@ -55,9 +55,9 @@ namespace LanraTec.Common.Encryption
             return Convert.ToBase64String(Encode(bytes));
         }
 
-        public string Decompress(string encryptedValue)
+        public string Decompress(string compressedValue)
         {
-            var bytes = Convert.FromBase64String(encryptedValue);
+            var bytes = Convert.FromBase64String(compressedValue);
             var unzippedBytes = Decode(bytes);
             return Encoding.UTF8.GetString(unzippedBytes);
         }

@@ -238,7 +238,7 @@ namespace LanraTec.Common.Services
                         break;
                 }
 
-                UpdatePractionerDetails(practitionerID, practitionerName);
+                UpdatePractitionerDetails(practitionerID, practitionerName);
 
             }
             catch (Exception ex)
@@ -247,7 +247,7 @@ namespace LanraTec.Common.Services
             }
         }
 
-        private void UpdatePractionerDetails(int practitionerID, string practitionerName)
+        private void UpdatePractitionerDetails(int practitionerID, string practitionerName)
         {
             PractitionerSettings.UpdatePractitioner(practitionerID, practitionerName);
             // Saves every time, even when UpdatePractitioner reported no change.

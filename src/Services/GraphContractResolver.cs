@@ -33,10 +33,10 @@ namespace LanraTec.Common.Services
                 // Do not serialize empty collections
                 var newShouldSerialize = new Predicate<object>(obj =>
                 {
-                    var count = (property.ValueProvider.GetValue(obj) as ICollection);
+                    var collection = property.ValueProvider.GetValue(obj) as ICollection;
                     // A null value, or an enumerable that is not an ICollection, is still written
                     // out; only a collection whose Count is 0 is skipped.
-                    return count == null || count.Count > 0;
+                    return collection == null || collection.Count > 0;
                 });
                 var oldShouldSerialize = property.ShouldSerialize;
                 // Any existing ShouldSerialize condition is kept, and both checks must pass.

@@ -597,7 +597,7 @@ namespace LanraTec.Common.Services
             // A new temporary password of 8 characters, 2 of them non-alphanumeric, must be
             // changed at next sign-in. It is sent before the user is read back, so the returned
             // password is the one now in effect.
-            var passwordRessetModel = new ResetPasswordModel
+            var passwordResetModel = new ResetPasswordModel
                                       {
                                           PasswordProfile = new PasswordProfileModel
                                                             {
@@ -606,16 +606,14 @@ namespace LanraTec.Common.Services
                                                                 Password = Membership.GeneratePassword(8, 2)
                                                             }
                                       };
-            // Graph 1.6 requires an api-version query on every call. The filter is URL-encoded as
-            // a whole and appended as $filter.
-            SendGraphRequest<UserModel>(new HttpMethod("PATCH"), $"users/{objectId}", passwordRessetModel);
+            SendGraphRequest<UserModel>(new HttpMethod("PATCH"), $"users/{objectId}", passwordResetModel);
 
             var user = GetUser(objectId);
             return new PasswordResetModel
                    {
                        DisplayName = user.DisplayName,
                        ObjectId = user.ObjectId,
-                       Password = passwordRessetModel.PasswordProfile.Password
+                       Password = passwordResetModel.PasswordProfile.Password
                    };
         }
 

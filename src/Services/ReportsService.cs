@@ -278,15 +278,15 @@ namespace LanraTec.Common.Services
 
                 //process nodes
 
-                Task t1 = new Task(() => { patientsToRemove = UpdatePatients(patientNodes, patients); });
-                t1.Start();
+                Task patientsTask = new Task(() => { patientsToRemove = UpdatePatients(patientNodes, patients); });
+                patientsTask.Start();
 
-                Task t2 = new Task(() => { UpdatePractitioners(practitionerNodes, practitioners); });
-                t2.Start();
+                Task practitionersTask = new Task(() => { UpdatePractitioners(practitionerNodes, practitioners); });
+                practitionersTask.Start();
 
                 // patientsToRemove is only read after both tasks have finished, so it holds the
                 // list that UpdatePatients returned.
-                Task.WaitAll(new[] { t1, t2 });
+                Task.WaitAll(new[] { patientsTask, practitionersTask });
 
                 //remove any nodes that are physically linked to patients that must be removed
                 if (patientsToRemove.Any())

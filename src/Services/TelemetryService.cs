@@ -29,12 +29,12 @@ namespace LanraTec.Common.Services
             // Add known properties.
             if (application != null)
             {
-                // Ensure session uses UPPER_CASE.
                 Telemetry.Context.Component.Version = application.Build;
                 // These context values are set on the shared client, so they carry over to every
                 // item sent afterwards, not just this one.
                 Telemetry.Context.Device.Id = Environment.MachineName;
                 Telemetry.Context.Device.OperatingSystem = Environment.OSVersion.VersionString;
+                // Ensure session uses UPPER_CASE.
                 Telemetry.Context.Session.Id = application.Session.ToString().ToUpperInvariant();
                 Telemetry.Context.User.AuthenticatedUserId = application.WindowsUser;
                 Telemetry.Context.User.Id = application.WindowsUser;

@@ -48,7 +48,7 @@ namespace LanraTec.Common.Settings
                 {
                     using (var output = new MemoryStream())
                     {
-                        using (var encryptor = new AesManaged { Key = _encryptionKeyBytes })
+                        using (var aes = new AesManaged { Key = _encryptionKeyBytes })
                         {
                             var initializationVector = new byte[16];
 
@@ -57,7 +57,7 @@ namespace LanraTec.Common.Settings
                             if (input.Read(initializationVector, 0, 16) < 16)
                                 throw new CryptographicException("IV is missing or invalid.");
 
-                            var decryptor = encryptor.CreateDecryptor(_encryptionKeyBytes, initializationVector);
+                            var decryptor = aes.CreateDecryptor(_encryptionKeyBytes, initializationVector);
 
                             using (var cs = new CryptoStream(input, decryptor, CryptoStreamMode.Read))
                             {
@@ -92,20 +92,20 @@ namespace LanraTec.Common.Settings
                 {
                     using (var output = new MemoryStream())
                     {
-                        using (var encryptor = new AesManaged { Key = _encryptionKeyBytes })
+                        using (var aes = new AesManaged { Key = _encryptionKeyBytes })
                         {
                             // AesManaged makes a random IV, so the same text encrypts differently
                             // each time it is saved.
-                            var initializationVector = encryptor.IV;
+                            var initializationVector = aes.IV;
 
                             // The IV is written first and without encryption, and ReadJson reads
                             // those 16 bytes back before decrypting.
                             output.Write(initializationVector, 0, initializationVector.Length);
                             output.Flush();
 
-                            var encryptor1 = encryptor.CreateEncryptor(_encryptionKeyBytes, initializationVector);
+                            var encryptor = aes.CreateEncryptor(_encryptionKeyBytes, initializationVector);
 
-                            using (CryptoStream cs = new CryptoStream(output, encryptor1, CryptoStreamMode.Write))
+                            using (CryptoStream cs = new CryptoStream(output, encryptor, CryptoStreamMode.Write))
                             {
                                 input.CopyTo(cs);
                                 // Needed to write the final padded block before the output is
