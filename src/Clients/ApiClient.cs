@@ -254,11 +254,11 @@ namespace LanraTec.Common.Clients
             // The token header is only added when a token is configured. Without it, requests go
             // out unauthenticated and the service decides the result.
             if (!String.IsNullOrEmpty(settings.PracticeToken))
-                HttpClient.DefaultRequestHeaders.Add("X-Auth-Token", settings.PracticeToken);
+                HttpClient.DefaultRequestHeaders.Add(Constants.Api.AuthenticationTokenHeader, settings.PracticeToken);
 
             // Accept is cleared before adding JSON so that exactly one media type is requested.
             HttpClient.DefaultRequestHeaders.Accept.Clear();
-            HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(Constants.Api.JsonContentType));
             // The User-Agent product name comes from the application. ProductInfoHeaderValue
             // throws if that name is not a valid header token.
             HttpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(_application.UserAgent, _application.Version.ToString()));
@@ -318,7 +318,7 @@ namespace LanraTec.Common.Clients
         /// </summary>
         protected StringContent GetJsonContent(object model)
         {
-            return new StringContent(JsonConvert.SerializeObject(model, JsonOptions), Encoding.UTF8, "application/json");
+            return new StringContent(JsonConvert.SerializeObject(model, JsonOptions), Encoding.UTF8, Constants.Api.JsonContentType);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace LanraTec.Common.Messages
             var body = new StringBuilder();
 
             var practitionerName = recipient.HL7Name;
-            if (practiceSoftware == "Best Practice")
+            if (practiceSoftware == Constants.PracticeSoftware.BPSoftwareName)
                 practitionerName = "Dr " + practitionerName;
 
             body.AppendLine(HL7Helper.GetMSH(practiceName, practiceSoftware));

@@ -224,7 +224,7 @@ namespace LanraTec.Common.Services
                 // package leaves ID 0 with an empty name, which clears the practitioner.
                 switch (DesktopSettings.PracticePackage.ToLower())
                 {
-                    case "best practice":
+                    case Constants.PracticeSoftware.BestPractice:
                         // A direct cast that throws if the registry value is not a boxed int; the
                         // catch below reports it.
                         practitionerID = (int)e.Value;
@@ -232,7 +232,7 @@ namespace LanraTec.Common.Services
                         practitionerName = (practitioner == null) ? string.Empty : practitioner.Name;
                         
                         break;
-                    case "medical director":
+                    case Constants.PracticeSoftware.MedicalDirector:
                         practitionerName = e.Value.ToString();
                         practitionerID = Desktop.Value.GetPractitionerId(practitionerName);
                         break;
@@ -303,11 +303,11 @@ namespace LanraTec.Common.Services
             // throws here.
             switch (ApplicationSettings.PracticePackage.ToLowerInvariant())
             {
-                case "best practice":
-                    process = "Best Practice";
+                case Constants.PracticeSoftware.BestPractice:
+                    process = Constants.PracticeSoftware.BPSoftwareName;
                     break;
-                case "medical director":
-                    process = "MDW3";
+                case Constants.PracticeSoftware.MedicalDirector:
+                    process = Constants.PracticeSoftware.MDSoftwareName;
                     break;
             }
 

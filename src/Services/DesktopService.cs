@@ -230,7 +230,7 @@ namespace LanraTec.Common.Services
                     // ignores case, so the setting may be stored in any capitalisation. A drug
                     // lookup failure is reported as status and the prescription is still returned
                     // without its drug.
-                    if (result != null && _settings.PracticePackage.ToLowerInvariant() == "medical director")
+                    if (result != null && _settings.PracticePackage.ToLowerInvariant() == Constants.PracticeSoftware.MedicalDirector)
                     {
                         try
                         {
@@ -392,7 +392,7 @@ namespace LanraTec.Common.Services
                     // Drug details are filled in only when there is at least one result and the
                     // package is "medical director". A failure is reported as a warning, and the
                     // prescriptions are still returned as read.
-                    if (results != null && results.Any() && _settings.PracticePackage.ToLowerInvariant() == "medical director")
+                    if (results != null && results.Any() && _settings.PracticePackage.ToLowerInvariant() == Constants.PracticeSoftware.MedicalDirector)
                     {
                         try
                         {
@@ -444,7 +444,7 @@ namespace LanraTec.Common.Services
                     // Same drug enrichment as for ordinary prescriptions. A lookup failure is
                     // reported through the exception status, and the repeat prescriptions are
                     // still returned.
-                    if (results != null && results.Any() && _settings.PracticePackage.ToLowerInvariant() == "medical director")
+                    if (results != null && results.Any() && _settings.PracticePackage.ToLowerInvariant() == Constants.PracticeSoftware.MedicalDirector)
                     {
                         try
                         {

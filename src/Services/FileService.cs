@@ -27,8 +27,8 @@ namespace LanraTec.Common.Services
         public FileService(ApplicationInformation information)
         {
             RootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), information.Product);
-            SettingsPath = Path.Combine(RootPath, "Settings");
-            LogsPath = Path.Combine(RootPath, "Logs");
+            SettingsPath = Path.Combine(RootPath, Constants.Folders.SettingsFolder);
+            LogsPath = Path.Combine(RootPath, Constants.Folders.LogsFolder);
 
             var title = information.Title.Replace(" ", "_").ToLowerInvariant();
             // One log per day, user and application title, for example
@@ -135,7 +135,7 @@ namespace LanraTec.Common.Services
 
         public DesktopSettings LoadDesktopSettings()
         {
-            _desktopSettings = LoadSettings<DesktopSettings>(Path.Combine(SettingsPath, "desktop.json"));
+            _desktopSettings = LoadSettings<DesktopSettings>(Path.Combine(SettingsPath, Constants.Settings.DesktopFile));
             // Integration is treated as Production and Undefined as Development; the corrected
             // value is kept only in memory until the settings are saved.
             if (_desktopSettings.Environment == CodeEnvironment.Integration)
@@ -156,7 +156,7 @@ namespace LanraTec.Common.Services
 
         public ExtractorSettings LoadExtractorSettings()
         {
-            _extractorSettings = LoadSettings<ExtractorSettings>(Path.Combine(SettingsPath, "extractor.json"));
+            _extractorSettings = LoadSettings<ExtractorSettings>(Path.Combine(SettingsPath, Constants.Settings.ExtractorFile));
 
             if (!string.IsNullOrEmpty(_extractorSettings.PracticeToken))
             {
@@ -169,7 +169,7 @@ namespace LanraTec.Common.Services
             // created here since CreateFolders does not create it.
             if (string.IsNullOrEmpty(_extractorSettings.HL7ImportFolder))
             {
-                _extractorSettings.HL7ImportFolder = Path.Combine(RootPath, "Messages");
+                _extractorSettings.HL7ImportFolder = Path.Combine(RootPath, Constants.Folders.MessagesFolder);
                 CreateFolder(_extractorSettings.HL7ImportFolder);
             }
 
@@ -178,13 +178,13 @@ namespace LanraTec.Common.Services
 
         public ACGProcessToolSettings LoadACGProcessToolSettings()
         {
-            _acgProcessToolSettings = LoadSettings<ACGProcessToolSettings>(Path.Combine(SettingsPath, "acgprocesssettings.json"));
+            _acgProcessToolSettings = LoadSettings<ACGProcessToolSettings>(Path.Combine(SettingsPath, Constants.Settings.ACGProcessToolFile));
             return _acgProcessToolSettings;
         }
 
         public PractitionerSettings LoadPractitionerSettings()
         {
-            _practitionerSettings = LoadSettings<PractitionerSettings>(Path.Combine(SettingsPath, $"{Environment.UserName}_practitioner.json"));
+            _practitionerSettings = LoadSettings<PractitionerSettings>(Path.Combine(SettingsPath, $"{Environment.UserName}_{Constants.Settings.PractitionerFile}"));
             // Zero or negative polling periods become 10000, which is presumably milliseconds
             // given the magnitude.
             if (_practitionerSettings.PromptPollingPeriod <= 0)
@@ -261,22 +261,22 @@ namespace LanraTec.Common.Services
         {
             // Saves only the file name; SaveSettings(object, string) adds the Settings folder to
             // it.
-            SaveSettings(settings, "desktop.json");
+            SaveSettings(settings, Constants.Settings.DesktopFile);
         }
 
         public void SaveSettings(ExtractorSettings settings)
         {
-            SaveSettings(settings, "extractor.json");
+            SaveSettings(settings, Constants.Settings.ExtractorFile);
         }
 
         public void SaveSettings(PractitionerSettings settings)
         {
-            SaveSettings(settings, $"{Environment.UserName}_practitioner.json");
+            SaveSettings(settings, $"{Environment.UserName}_{Constants.Settings.PractitionerFile}");
         }
 
         public void SaveSettings(ACGProcessToolSettings settings)
         {
-            SaveSettings(settings, "acgprocesssettings.json");
+            SaveSettings(settings, Constants.Settings.ACGProcessToolFile);
         }
 
         void SaveSettings(object settings, string file)

@@ -648,7 +648,7 @@ namespace LanraTec.Common.Services
         {
             // Graph 1.6 requires an api-version query on every call. The filter is URL-encoded as
             // a whole and appended as $filter.
-            var requestUrl = api + "?api-version=1.6";
+            var requestUrl = api + "?" + Constants.ActiveDirectory.Graph.Version;
             if (!string.IsNullOrEmpty(filter))
             {
                 requestUrl += "&$filter=" + HttpUtility.UrlEncode(filter);
@@ -658,7 +658,7 @@ namespace LanraTec.Common.Services
             {
                 if (!string.IsNullOrEmpty(json))
                 {
-                    request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                    request.Content = new StringContent(json, Encoding.UTF8, Constants.Api.JsonContentType);
                 }
 
                 var response = _graphClient.Value.SendAsync(request).Result;
@@ -849,15 +849,15 @@ namespace LanraTec.Common.Services
         private HttpClient CreateHttpClient()
         {
             //Initialize Active Directory Authentication Library (ADAL) and get a token
-            var authenticationContext = new AuthenticationContext($"https://login.microsoftonline.com/{_tenant}");
+            var authenticationContext = new AuthenticationContext(Constants.ActiveDirectory.Graph.Instance + _tenant);
             // An app-only token is obtained with client credentials for the Azure AD Graph
             // resource.
-            var result = authenticationContext.AcquireTokenAsync("https://graph.windows.net/", new ClientCredential(_clientId, _clientSecret)).Result;
+            var result = authenticationContext.AcquireTokenAsync(Constants.ActiveDirectory.Graph.Endpoint, new ClientCredential(_clientId, _clientSecret)).Result;
 
             //Create an HTTP request to the Graph API
             var client = new HttpClient
                          {
-                             BaseAddress = new Uri("https://graph.windows.net/" + _tenant + "/"),
+                             BaseAddress = new Uri(Constants.ActiveDirectory.Graph.Endpoint + _tenant + "/"),
                              DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken)}
                          };
 

@@ -41,7 +41,7 @@ namespace LanraTec.Common.Services
             // re-armed.
             try
             {
-                _timer.Change(5000, Timeout.Infinite);
+                _timer.Change(Constants.Registry.RegistryWatchPollingPeriod, Timeout.Infinite);
             }
             catch (ObjectDisposedException)
             {
@@ -77,12 +77,12 @@ namespace LanraTec.Common.Services
             // key.
             switch (package.ToLowerInvariant())
             {
-                case "best practice":
-                    keys[0] = Tuple.Create(@"HKEY_CURRENT_USER\Software\Best Practice Software\Best Practice\General", "LastUser");
+                case Constants.PracticeSoftware.BestPractice:
+                    keys[0] = Tuple.Create(Constants.Registry.BPSubKey, Constants.Registry.BPDoctorKey);
                     break;
 
-                case "medical director":
-                    keys[0] = Tuple.Create(@"HKEY_CURRENT_USER\Software\Health Communication Network\MRUList\Medical Director", "Username");
+                case Constants.PracticeSoftware.MedicalDirector:
+                    keys[0] = Tuple.Create(Constants.Registry.MDSubKey, Constants.Registry.MDDoctorKey);
                     break;
 
                 default:
@@ -105,7 +105,7 @@ namespace LanraTec.Common.Services
 
             // A due time of 5000 ms with an infinite period fires once; CheckRegistry schedules
             // each following run.
-            _timer = new Timer(CheckRegistry, null, 5000, Timeout.Infinite);
+            _timer = new Timer(CheckRegistry, null, Constants.Registry.RegistryWatchPollingPeriod, Timeout.Infinite);
         }
     }
 }

@@ -373,9 +373,9 @@ namespace LanraTec.Common.Services
                     status.Patients.Add(new PatientStatusModel()
                     {
                         EncryptedId = enc.EncryptInteger(patient.PatientID),
-                        Status = _package == "best practice" ?
+                        Status = _package == Constants.PracticeSoftware.BestPractice ?
                                 patient.BPStatusCode.ToString(CultureInfo.InvariantCulture) :
-                                    _package == "medical director" ?
+                                    _package == Constants.PracticeSoftware.MedicalDirector ?
                                         patient.MDStatusCode : string.Empty
                     });
                 }

@@ -31,7 +31,7 @@ namespace LanraTec.Common.Services
         {
             // The token cache lives beside the settings file, so it survives restarts and is
             // shared by every instance that uses the same settings path.
-            CacheFile = Path.Combine(files.SettingsPath, "msalcache.config");
+            CacheFile = Path.Combine(files.SettingsPath, Constants.Settings.MsalCacheFile);
             Cache = new TokenCache();
             // Before each access MSAL reloads the cache from disk, and after a change writes it
             // back, so the file stays the single copy.
@@ -95,7 +95,7 @@ namespace LanraTec.Common.Services
         public void SignIn()
         {
             var users = ClientApp.Users;
-            var user = GetUser(users, "B2C_1_sign-in-policy");
+            var user = GetUser(users, Constants.ActiveDirectory.B2C.SignInPolicy);
 
             try
             {

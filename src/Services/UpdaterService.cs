@@ -40,7 +40,7 @@ namespace LanraTec.Common.Services
 			_settings = settings;
 			_information = information;
 
-			_logsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),_information.Product, "Logs" );
+			_logsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),_information.Product, Constants.Folders.LogsFolder );
 			var baseUrl = "https://updates.example/";
 			// Every environment other than the four listed here, including Production and
 			// Integration, falls through to the production update server.
@@ -118,7 +118,7 @@ namespace LanraTec.Common.Services
 
 		public ApplicationModel GetLatestVersion()
 		{
-			var uri = new Uri( @"installers/applications.json", UriKind.Relative );
+			var uri = new Uri( Constants.Web.ApplicationsFile, UriKind.Relative );
 			var result = _client.DownloadString( uri );
 			var versions = JsonConvert.DeserializeObject<System.Collections.Generic.List<ApplicationModel>>( result );
 			// Setup has no entry of its own in the version list and is updated from the Extractor

@@ -1,4 +1,5 @@
 using AutoMapper;
+using LanraTec.Common;
 using LanraTec.Models.Data;
 using Npgsql;
 using System;
@@ -42,8 +43,8 @@ namespace LanraTec.Data.PracticeSoftware
         {
             switch (package?.ToLowerInvariant())
             {
-                case "best practice":
-                case "medical director":
+                case Constants.PracticeSoftware.BestPractice:
+                case Constants.PracticeSoftware.MedicalDirector:
                     return new PracticeSoftwareContext(package.ToLowerInvariant(), connection);
                 default:
                     throw new NotSupportedException($"Practice software package \"{package}\" is not supported.");
