@@ -264,7 +264,7 @@ namespace LanraTec.Common.Services
             {
                 case Applications.Desktop:
                     DesktopSettings = (DesktopSettings)settings;
-                    Files.SaveSettings((DesktopSettings)settings);
+                    Files.SaveSettings(DesktopSettings);
                     // Reloads from the file, so the in-memory settings match what was saved,
                     // including JsonIgnore fields reset to defaults.
                     DesktopSettings = Files.LoadDesktopSettings();
@@ -278,7 +278,7 @@ namespace LanraTec.Common.Services
                 case Applications.Extractor:
                 case Applications.Setup:
                     ExtractorSettings = (ExtractorSettings)settings;
-                    Files.SaveSettings((ExtractorSettings)settings);
+                    Files.SaveSettings(ExtractorSettings);
                     break;
             }
         }

@@ -72,9 +72,7 @@ namespace LanraTec.Common.Services
             if (disposing)
             {
                 _api?.Value?.Dispose();
-                _api?.Value?.Dispose();
 
-                _internalApi?.Value?.Dispose();
                 _internalApi?.Value?.Dispose();
             }
             _disposed = true;

@@ -210,8 +210,7 @@ namespace LanraTec.Common.Services
             var content = File.ReadAllText(file);
             // An empty or whitespace-only file deserializes to null, and the Load methods above
             // would then throw when they read its properties.
-            var output = JsonConvert.DeserializeObject<TSettings>(content);
-            return output;
+            return JsonConvert.DeserializeObject<TSettings>(content);
         }
 
         public void Log(StatusChangedEventArgs e)

@@ -157,8 +157,7 @@ namespace LanraTec.Common.Services
                 throw new ArgumentException("Cannot create an item that has an existing ObjectId.", "group");
             }
 
-            var newGroup = SendGraphRequest<GroupModel>(HttpMethod.Post, "groups", group);
-            return newGroup;
+            return SendGraphRequest<GroupModel>(HttpMethod.Post, "groups", group);
         }
 
         /// <summary>
@@ -312,8 +311,7 @@ namespace LanraTec.Common.Services
                 throw new ArgumentNullException("objectId");
             }
 
-            var result = SendGraphRequest<GroupModel>(HttpMethod.Get, $"groups/{objectId}");
-            return result;
+            return SendGraphRequest<GroupModel>(HttpMethod.Get, $"groups/{objectId}");
         }
 
         /// <summary>
@@ -333,8 +331,7 @@ namespace LanraTec.Common.Services
                 return null;
             }
 
-            var group = GetGroup(practice.GraphId.GetValueOrDefault());
-            return group;
+            return GetGroup(practice.GraphId.GetValueOrDefault());
         }
 
         /// <summary>
@@ -343,9 +340,7 @@ namespace LanraTec.Common.Services
         public List<GroupModel> GetGroups()
         {
             // Only the single page returned by the API is read, with no paging link followed.
-            var groups = SendGraphRequest<GroupsModel<GroupModel>>(HttpMethod.Get, "groups").Groups.OrderBy(group => group.DisplayName).ToList();
-
-            return groups;
+            return SendGraphRequest<GroupsModel<GroupModel>>(HttpMethod.Get, "groups").Groups.OrderBy(group => group.DisplayName).ToList();
         }
 
         /// <summary>
@@ -629,8 +624,7 @@ namespace LanraTec.Common.Services
         /// </returns>
         private TModel SendGraphRequest<TModel>(HttpMethod method, string api, object data)
         {
-            var output = JsonConvert.SerializeObject(data, _settings);
-            return SendGraphRequest<TModel>(method, api, "", output);
+            return SendGraphRequest<TModel>(method, api, "", JsonConvert.SerializeObject(data, _settings));
         }
 
         /// <summary>
@@ -679,8 +673,7 @@ namespace LanraTec.Common.Services
 
                 // Success bodies that are empty deserialize to null. The string-returning callers
                 // rely on this to report success.
-                var responseModel = JsonConvert.DeserializeObject<TModel>(response.Content.ReadAsStringAsync().Result);
-                return responseModel;
+                return JsonConvert.DeserializeObject<TModel>(response.Content.ReadAsStringAsync().Result);
             }
         }
 
@@ -795,8 +788,7 @@ namespace LanraTec.Common.Services
 
             // The user is re-read so that the caller gets the server state with Username and Email
             // set.
-            var updatedUser = GetUser(user.ObjectId);
-            return updatedUser;
+            return GetUser(user.ObjectId);
         }
 
         /// <summary>
@@ -855,13 +847,11 @@ namespace LanraTec.Common.Services
             var result = authenticationContext.AcquireTokenAsync(Constants.ActiveDirectory.Graph.Endpoint, new ClientCredential(_clientId, _clientSecret)).Result;
 
             //Create an HTTP request to the Graph API
-            var client = new HttpClient
-                         {
-                             BaseAddress = new Uri(Constants.ActiveDirectory.Graph.Endpoint + _tenant + "/"),
-                             DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken)}
-                         };
-
-            return client;
+            return new HttpClient
+                   {
+                       BaseAddress = new Uri(Constants.ActiveDirectory.Graph.Endpoint + _tenant + "/"),
+                       DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken)}
+                   };
         }
     }
 }

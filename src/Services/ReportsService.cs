@@ -400,8 +400,6 @@ namespace LanraTec.Common.Services
             EncryptHelper enc = new EncryptHelper();
 
             //decrypt patient nodes
-            DateTime startPatient = DateTime.Now;
-
             Parallel.ForEach(nodes, (node) =>
             {
                 HtmlAttribute attribute = node.Attributes["data-ps"];
@@ -435,9 +433,6 @@ namespace LanraTec.Common.Services
                     }
                 }
             });
-
-            var endPatient = DateTime.Now;
-            TimeSpan patientTime = endPatient - startPatient;
         }
 
         private void ProcessPatientNode(HtmlNode node, PatientModel patient)
