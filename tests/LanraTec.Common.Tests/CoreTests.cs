@@ -19,7 +19,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// The jobs that need no host: HL7 messages, encryption and compression, CSV, the log, role
+    /// What needs no host: HL7 messages, encryption and compression, CSV, the log, role
     /// checks and the small helpers.
     /// </summary>
     public class CoreTests

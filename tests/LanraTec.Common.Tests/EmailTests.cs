@@ -12,7 +12,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 25: email through SMTP, against the stand-in SMTP server and its mailbox folder.
+    /// Email through SMTP, against the stand-in SMTP server and its mailbox folder.
     /// </summary>
     public class EmailTests
     {

@@ -10,8 +10,8 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 24 through the real GraphService, against the stand-in sign-in authority and directory
-    /// reached through the tunnel.
+    /// Directory administration through the real GraphService, against the stand-in sign-in
+    /// authority and directory reached through the tunnel.
     /// </summary>
     public class GraphTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 17 on the practice database path (UseApiService false), against the stand-in database.
+    /// The clinical reads on the practice database path (UseApiService false), against the stand-in database.
     /// </summary>
     public class PracticeDatabaseTests
     {

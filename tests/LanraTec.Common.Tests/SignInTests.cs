@@ -7,7 +7,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 23: sign-in and out through SecurityService, with the MSAL stand-in and the token cache
+    /// Sign-in and out through SecurityService, with the MSAL stand-in and the token cache
     /// file.
     /// </summary>
     public class SignInTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 22: events, traces and exceptions sent through Application Insights to the stand-in
+    /// Events, traces and exceptions sent through Application Insights to the stand-in
     /// ingestion endpoint named by APPLICATIONINSIGHTS_CONNECTION_STRING.
     /// </summary>
     public class TelemetryTests

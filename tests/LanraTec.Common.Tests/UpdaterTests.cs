@@ -10,7 +10,7 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Job 21 against the stand-in update server, reached through the tunnel.
+    /// The update check and install against the stand-in update server, reached through the tunnel.
     /// </summary>
     public class UpdaterTests
     {

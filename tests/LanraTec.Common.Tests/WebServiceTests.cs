@@ -20,7 +20,8 @@ using Xunit;
 namespace LanraTec.Common.Tests
 {
     /// <summary>
-    /// Jobs 9 to 18 through the Desktop application's services, against the stand-in web service.
+    /// The web-service calls and report re-identification through the Desktop application's
+    /// services, against the stand-in web service.
     /// </summary>
     public class WebServiceTests
     {
